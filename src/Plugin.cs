@@ -66,7 +66,7 @@ namespace BridaLin
                 // Each class is patched on its own, so one broken patch turns off only its feature
                 // and the others still load.
                 try { _harmony.CreateClassProcessor(t).Patch(); done++; }
-                catch (System.Exception e) { failed++; Log.LogError("Harmony patch '" + t.Name + "' FAILED â€” the feature behind it is off: " + e.Message); }
+                catch (System.Exception e) { failed++; Log.LogError("Harmony patch '" + t.Name + "' FAILED — the feature behind it is off: " + e.Message); }
             }
             if (failed == 0) Log.LogInfo("Harmony: " + done + " patch class(es) applied.");
             else Log.LogWarning("Harmony: " + done + " patch class(es) applied, " + failed + " FAILED.");

@@ -160,10 +160,11 @@ namespace BridaLin.Features
                 for (int i = 0; i < tasks.Length; i++)
                 {
                     PlayerTaskManager.TaskInstance t = tasks[i];
-                    LastProgress[t.taskIndex] = t.currentCompletionCount;
+                    // Keyed as the events are, by the task's instance id.
+                    LastProgress[TaskId(t.taskRef)] = t.currentCompletionCount;
                     if (t.wasCompleted)
                     {
-                        Completed.Add(t.taskIndex);
+                        Completed.Add(TaskId(t.taskRef));
                     }
                 }
 
