@@ -123,6 +123,11 @@ namespace BridaLin.Tests
             return Hud.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
         }
 
+        internal static Transform Child(Transform parent, string name)
+        {
+            return parent.GetComponentsInChildren<Transform>(true).First(t => t.parent == parent && t.name == name);
+        }
+
         /// <summary>The text element of a HUD label made by HudCanvas.CreateLabel.</summary>
         internal static TextMeshProUGUI LabelText(Transform label)
         {
