@@ -213,7 +213,9 @@ public sealed class Level
         Bob.animator.AddParameter("Wave", AnimatorControllerParameterType.Trigger);
         GameObject body = new GameObject("Body");
         body.transform.SetParent(rig.transform, false);
-        body.AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh { name = "BobMesh", bounds = new Bounds(new Vector3(0f, 0.9f, 0f), new Vector3(0.8f, 1.8f, 0.5f)) };
+        SkinnedMeshRenderer skin = body.AddComponent<SkinnedMeshRenderer>();
+        skin.sharedMesh = new Mesh { name = "BobMesh", bounds = new Bounds(new Vector3(0f, 0.9f, 0f), new Vector3(0.8f, 1.8f, 0.5f)) };
+        skin.sharedMaterials = new[] { new Material(Shader.Find("Standard")) };
         FSMOwner fsm = Bob.gameObject.AddComponent<FSMOwner>();
         fsm.graph = new Graph { name = "BobBrain" };
         fsm.graph.blackboard.AddVariable<StealableObject>("target", null);
