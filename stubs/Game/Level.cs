@@ -33,7 +33,6 @@ public sealed class Level
     public Blowgun Blowgun;
     public Settings Settings;
     public readonly Dictionary<string, StealableObject> Items = new Dictionary<string, StealableObject>();
-    public readonly Dictionary<string, Transform> Appliances = new Dictionary<string, Transform>();
     private GameObject _bindingsScreen;
     private TMP_FontAsset _font;
 
@@ -281,17 +280,14 @@ public sealed class Level
     {
         Transform microwave = Add<Microwave>("Microwave", new Vector3(30f, 1f, 0f)).transform;
         Box("DamageZone", microwave, Vector3.zero, new Vector3(0.6f, 0.5f, 0.5f), true);
-        Appliances["Microwave"] = microwave;
         foreach ((string name, PlayerContainDamage.DamageType type, float x) in new[] { ("Oven", PlayerContainDamage.DamageType.OVEN, 34f), ("Fridge", PlayerContainDamage.DamageType.FRIDGE, 38f), ("Sauna", PlayerContainDamage.DamageType.SAUNA, 42f) })
         {
             PlayerContainDamage damage = Add<PlayerContainDamage>(name, new Vector3(x, 1f, 0f));
             damage.damageType = type;
             damage.damageCheckCollider = Box("Inside", damage.transform, Vector3.zero, new Vector3(1f, 1.8f, 1f), true);
             if (type == PlayerContainDamage.DamageType.SAUNA) new GameObject("Stove").AddComponent<SaunaStove>().transform.SetParent(damage.transform, false);
-            Appliances[name] = damage.transform;
         }
         Transform tank = Add<Aquarium>("FishTank", new Vector3(46f, 0.5f, 0f)).transform;
         Box("Glass", tank, new Vector3(0f, 0.5f, 0f), new Vector3(2f, 1f, 1f), false);
-        Appliances["FishTank"] = tank;
     }
 }

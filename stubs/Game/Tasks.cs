@@ -22,7 +22,6 @@ public class PlayerTaskManager : MonoBehaviour
     public struct TaskInstance
     {
         public PlayerTaskBase taskRef;
-        public int taskIndex;
         public int currentCompletionCount;
         public bool wasCompleted;
     }
@@ -46,7 +45,7 @@ public class PlayerTaskManager : MonoBehaviour
 
     public void AddTask(PlayerTaskBase task)
     {
-        _tasks.Add(new TaskInstance { taskRef = task, taskIndex = _tasks.Count });
+        _tasks.Add(new TaskInstance { taskRef = task });
     }
 
     /// <summary>Players make progress on a task; reaching its count completes it, every time.</summary>

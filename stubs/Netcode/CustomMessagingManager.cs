@@ -47,11 +47,6 @@ namespace Unity.Netcode
             get { return _sent; }
         }
 
-        public void ClearSent()
-        {
-            _sent.Clear();
-        }
-
         /// <summary>
         /// Hands a message to the handler registered under name, as if it came from senderClientId
         /// (ServerClientId for the server). The string is written as WriteValueSafe writes it.

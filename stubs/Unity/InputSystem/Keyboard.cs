@@ -61,13 +61,11 @@ namespace UnityEngine.InputSystem.Controls
 
         internal KeyControl(Key key)
         {
-            keyCode = key;
             // Control names are the key's name with a lower-case first letter: "g", "f9", "leftCtrl".
             string n = key.ToString();
             name = char.ToLowerInvariant(n[0]) + n.Substring(1);
         }
 
-        public Key keyCode { get; }
         public string name { get; }
         public bool isPressed { get; private set; }
 

@@ -38,12 +38,6 @@ namespace UnityEngine
             _pixels = (Color32[])colors.Clone();
         }
 
-        /// <summary>The pixels as last set, row by row from the bottom.</summary>
-        public Color32[] GetPixels32()
-        {
-            return (Color32[])_pixels.Clone();
-        }
-
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
         }
@@ -169,28 +163,15 @@ namespace UnityEngine
 
     public struct LOD
     {
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            this.renderers = renderers;
-        }
-
-        public float screenRelativeTransitionHeight;
         public Renderer[] renderers;
     }
 
     public class LODGroup : Component
     {
-        private LOD[] _lods = new LOD[0];
-
+        // The game's items carry no level-of-detail sets.
         public LOD[] GetLODs()
         {
-            return (LOD[])_lods.Clone();
-        }
-
-        public void SetLODs(LOD[] lods)
-        {
-            _lods = (LOD[])lods.Clone();
+            return new LOD[0];
         }
     }
 
@@ -261,11 +242,11 @@ namespace UnityEngine.Rendering.Universal
         public AntialiasingMode antialiasing { get; set; }
         public CameraOverrideOption requiresDepthOption { get; set; }
         public CameraOverrideOption requiresColorOption { get; set; }
-        public int rendererIndex { get; private set; } = -1;
+        private int _rendererIndex = -1;
 
         public void SetRenderer(int index)
         {
-            rendererIndex = index;
+            _rendererIndex = index;
         }
     }
 

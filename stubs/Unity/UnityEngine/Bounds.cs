@@ -33,21 +33,9 @@ namespace UnityEngine
         public Vector3 min => m_Center - m_Extents;
         public Vector3 max => m_Center + m_Extents;
 
-        public void Encapsulate(Vector3 point)
-        {
-            SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
-        }
-
         public void Encapsulate(Bounds bounds)
         {
             SetMinMax(Vector3.Min(min, bounds.min), Vector3.Max(max, bounds.max));
-        }
-
-        public bool Contains(Vector3 p)
-        {
-            Vector3 lo = min;
-            Vector3 hi = max;
-            return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
         }
 
         private void SetMinMax(Vector3 lo, Vector3 hi)
@@ -95,50 +83,5 @@ namespace UnityEngine
             get => m_Height;
             set => m_Height = value;
         }
-
-        // Setting a min edge keeps the opposite edge in place, as in Unity.
-        public float xMin
-        {
-            get => m_X;
-            set
-            {
-                float oldMax = xMax;
-                m_X = value;
-                m_Width = oldMax - m_X;
-            }
-        }
-
-        public float yMin
-        {
-            get => m_Y;
-            set
-            {
-                float oldMax = yMax;
-                m_Y = value;
-                m_Height = oldMax - m_Y;
-            }
-        }
-
-        public float xMax
-        {
-            get => m_X + m_Width;
-            set => m_Width = value - m_X;
-        }
-
-        public float yMax
-        {
-            get => m_Y + m_Height;
-            set => m_Height = value - m_Y;
-        }
-
-        public static bool operator ==(Rect a, Rect b)
-        {
-            return a.m_X == b.m_X && a.m_Y == b.m_Y && a.m_Width == b.m_Width && a.m_Height == b.m_Height;
-        }
-
-        public static bool operator !=(Rect a, Rect b) => !(a == b);
-
-        public override bool Equals(object other) => other is Rect r && this == r;
-        public override int GetHashCode() => m_X.GetHashCode() ^ (m_Width.GetHashCode() << 2) ^ (m_Y.GetHashCode() >> 2) ^ (m_Height.GetHashCode() >> 1);
     }
 }

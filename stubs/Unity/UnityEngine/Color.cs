@@ -29,19 +29,12 @@ namespace UnityEngine
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
         public static Color black => new Color(0f, 0f, 0f, 1f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
-        public static Color red => new Color(1f, 0f, 0f, 1f);
-        public static Color green => new Color(0f, 1f, 0f, 1f);
-        public static Color blue => new Color(0f, 0f, 1f, 1f);
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
 
         public static Color Lerp(Color a, Color b, float t)
         {
             t = Mathf.Clamp01(t);
             return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
         }
-
-        public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
 
         public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
         public static bool operator !=(Color x, Color y) => !(x == y);
@@ -88,13 +81,9 @@ namespace UnityEngine
         public static bool TryParseHtmlString(string htmlString, out Color color)
         {
             color = default;
-            if (string.IsNullOrEmpty(htmlString))
+            if (string.IsNullOrEmpty(htmlString) || htmlString[0] != '#')
             {
                 return false;
-            }
-            if (htmlString[0] != '#')
-            {
-                return TryParseName(htmlString, out color);
             }
             string hex = htmlString.Substring(1);
             foreach (char ch in hex)
@@ -128,21 +117,6 @@ namespace UnityEngine
         private static byte HexByte(string s, int start)
         {
             return byte.Parse(s.Substring(start, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
-        }
-
-        // Names take their HTML values (so "green" is #008000).
-        private static bool TryParseName(string name, out Color color)
-        {
-            switch (name.ToLowerInvariant())
-            {
-                case "red": color = new Color(1f, 0f, 0f, 1f); return true;
-                case "white": color = new Color(1f, 1f, 1f, 1f); return true;
-                case "black": color = new Color(0f, 0f, 0f, 1f); return true;
-                case "green": color = new Color32(0, 128, 0, 255); return true;
-                case "blue": color = new Color(0f, 0f, 1f, 1f); return true;
-                case "yellow": color = new Color(1f, 1f, 0f, 1f); return true;
-                default: color = default; return false;
-            }
         }
     }
 }

@@ -12,7 +12,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
     }
 
     /// <summary>The host's part: runs frames and works the keyboard, as the engine and the player would.</summary>
@@ -27,7 +26,7 @@ namespace UnityEngine
             Time.frameCount++;
             Time.unscaledDeltaTime = deltaTime;
             Time.unscaledTime += deltaTime;
-            Time.deltaTime = deltaTime * Time.timeScale;
+            Time.deltaTime = deltaTime;
             Time.time += Time.deltaTime;
             foreach (MonoBehaviour script in new List<MonoBehaviour>(MonoBehaviour.Scripts)) script.Tick();
             Object.DestroyDoomed();

@@ -61,7 +61,6 @@ namespace UnityEngine
             }
         }
 
-        public static Matrix4x4 zero => new Matrix4x4();
 
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
@@ -119,7 +118,7 @@ namespace UnityEngine
                     }
                     if (Math.Abs(a[p, c]) < 1e-12)
                     {
-                        return zero;
+                        return new Matrix4x4();
                     }
                     if (p != c)
                     {
@@ -167,13 +166,6 @@ namespace UnityEngine
                 m00 * p.x + m01 * p.y + m02 * p.z + m03,
                 m10 * p.x + m11 * p.y + m12 * p.z + m13,
                 m20 * p.x + m21 * p.y + m22 * p.z + m23);
-        }
-
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            Vector3 r = MultiplyPoint3x4(p);
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            return r / w;
         }
 
         public Vector3 MultiplyVector(Vector3 v)

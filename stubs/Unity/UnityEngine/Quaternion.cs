@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine's quaternion math type, written for this project (not Unity's code).
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -33,8 +32,6 @@ namespace UnityEngine
             return qy * qx * qz;
         }
 
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
         public static Quaternion Inverse(Quaternion q)
         {
             float n = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;
@@ -44,8 +41,6 @@ namespace UnityEngine
             }
             return new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
         }
-
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {
@@ -112,63 +107,6 @@ namespace UnityEngine
             var u = new Vector3(q.x, q.y, q.z);
             Vector3 t = 2f * Vector3.Cross(u, v);
             return v + q.w * t + Vector3.Cross(u, t);
-        }
-
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                // Entries of the rotation matrix R = Ry * Rx * Rz that the angles are read from.
-                float m02 = 2f * (x * z + y * w);
-                float m10 = 2f * (x * y + z * w);
-                float m11 = 1f - 2f * (x * x + z * z);
-                float m12 = 2f * (y * z - x * w);
-                float m22 = 1f - 2f * (x * x + y * y);
-                float m00 = 1f - 2f * (y * y + z * z);
-                float m20 = 2f * (x * z - y * w);
-                // cos(x) = |(m10, m11)|; atan2 stays accurate near +-90 where asin does not.
-                double cx = Math.Sqrt((double)m10 * m10 + (double)m11 * m11);
-                double ax = Math.Atan2(-m12, cx);
-                double ay, az;
-                if (cx > 1e-4)
-                {
-                    ay = Math.Atan2(m02, m22);
-                    az = Math.Atan2(m10, m11);
-                }
-                else
-                {
-                    // Gimbal lock: Y and Z turn about the same axis, so put it all in Y.
-                    ay = Math.Atan2(-m20, m00);
-                    az = 0.0;
-                }
-                return new Vector3(Wrap(ax), Wrap(ay), Wrap(az));
-            }
-        }
-
-        private static float Wrap(double radians)
-        {
-            float d = (float)(radians * (180.0 / Math.PI));
-            d = Mathf.Repeat(d, 360f);
-            return d >= 360f ? 0f : d;
-        }
-
-        private static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float d = Math.Min(Math.Abs(Dot(a, b)), 1f);
-            return d > 0.999999f ? 0f : (float)(Math.Acos(d) * 2.0 * (180.0 / Math.PI));
-        }
-
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-
-        public override bool Equals(object other) => other is Quaternion q && x.Equals(q.x) && y.Equals(q.y) && z.Equals(q.z) && w.Equals(q.w);
-        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
         }
     }
 }
