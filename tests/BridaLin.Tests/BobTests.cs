@@ -183,7 +183,7 @@ namespace BridaLin.Tests
         [Fact]
         public void Unstick_AStuckItemBobGrabsComesLooseAndIsDelivered_OnlyWhenOn()
         {
-            Level level = World.Round(Net.Host, settle: 3.2f);
+            Level level = World.Round(Net.Host, settle: 3.6f);
             StealableObject fork = level.Items["Fork"];
             level.Bob.CarriedStealable = fork;
             Assert.False(fork.stuck);

@@ -15,7 +15,8 @@ namespace BridaLin.Tests
         /// <summary>A round whose deposit has settled, with the earlier messages gone.</summary>
         private static Level QuietRound(Net net = Net.Solo)
         {
-            Level level = World.Round(net, settle: 3.1f);
+            // The plug-in watches the new deposit from its next tick, then lets it settle 3 s.
+            Level level = World.Round(net, settle: 3.6f);
             for (int i = 0; i < 20 && World.Toasts().Count > 0; i++) World.Frames(0.5f);
             return level;
         }
@@ -44,8 +45,10 @@ namespace BridaLin.Tests
         public void Toasts_ApplyChangedSizeHeightAndCountToTheNextMessage()
         {
             Level level = QuietRound();
+            var count = Plugin.Instance.Config.Bind("Hud", "MessageCount", 5, "");
             Toasts.FontSizeEntry.Value = 200f;
             Toasts.BottomOffsetEntry.Value = 300f;
+            count.Value = 2;
             try
             {
                 level.Tasks.Progress(0);
@@ -53,11 +56,16 @@ namespace BridaLin.Tests
                 TextMeshProUGUI toast = World.Toast("1/3");
                 Assert.Equal(90f, toast.fontSize);
                 Assert.Equal(300f, ((RectTransform)toast.transform.parent).anchoredPosition.y);
+                level.Tasks.Progress(0);
+                level.Tasks.Progress(1);
+                World.Frames(0.1f);
+                Assert.Equal(new[] { "Take the toilet paper   1/1", "Tasks complete   1/2" }, World.Toasts().Select(t => t.text));
             }
             finally
             {
                 Toasts.FontSizeEntry.Value = 24f;
                 Toasts.BottomOffsetEntry.Value = 120f;
+                count.Value = 5;
             }
         }
 

@@ -96,6 +96,20 @@ namespace BridaLin.Tests
             World.Frames(0.05f);
             Assert.Equal(new[] { "verdiff|0.1.29|0.1.30|Alice", "verdiff|0.1.28|0.1.30|Player 9" }, World.Sent().Where(p => p.StartsWith("verdiff|")));
             Assert.NotNull(World.Toast("Player 9 runs BridaLin v0.1.28"));
+
+            var check = Plugin.Instance.Config.Bind("Net", "VersionCheck", true, "");
+            check.Value = false;
+            try
+            {
+                World.Deliver(World.ClientId, "ver|0.1.27");
+                Assert.DoesNotContain(World.Sent(), p => p.StartsWith("verdiff|0.1.27"));
+                World.Round(Net.Client);
+                Assert.DoesNotContain(World.Sent(), p => p.StartsWith("ver|"));
+            }
+            finally
+            {
+                check.Value = true;
+            }
         }
     }
 }
