@@ -69,6 +69,18 @@ namespace BridaLin.Tests
         }
 
         [Fact]
+        public void Freeze_UnfreezingWhileTheVortexRunsOutwardLeavesTheClockStopped()
+        {
+            Level level = World.Round();
+            World.Tap(Key.G);
+            level.House.IsVortexActive = true;
+            level.House.VortexDirection = 1;
+            World.Tap(Key.G);
+            Assert.False(FrozenInFile());
+            Assert.False(level.Progression.TimeActive);
+        }
+
+        [Fact]
         public void Readout_ShowsRealTimeLeftWithTheClockIcon_AndHidesBetweenLevels()
         {
             Level level = World.Round();
@@ -80,6 +92,14 @@ namespace BridaLin.Tests
             var rect = (RectTransform)readout;
             Assert.Equal(new Vector2(1f, 1f), rect.anchorMin);
             Assert.Equal(new Vector2(210f, 52f), rect.sizeDelta);
+
+            level.House.IsVortexActive = true;
+            level.House.VortexDirection = -1;
+            World.Frames(0.1f);
+            Assert.False(readout.gameObject.activeSelf);
+            level.House.IsVortexActive = false;
+            World.Frames(0.1f);
+            Assert.True(readout.gameObject.activeSelf);
 
             level.Progression.StartLoadingLevel();
             World.Frames(0.1f);
