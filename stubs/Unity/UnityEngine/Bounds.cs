@@ -47,41 +47,17 @@ namespace UnityEngine
 
     public struct Rect
     {
-        private float m_X;
-        private float m_Y;
-        private float m_Width;
-        private float m_Height;
-
         public Rect(float x, float y, float width, float height)
         {
-            m_X = x;
-            m_Y = y;
-            m_Width = width;
-            m_Height = height;
+            this.x = x;
+            this.y = y;
+            this.width = width;
+            this.height = height;
         }
 
-        public float x
-        {
-            get => m_X;
-            set => m_X = value;
-        }
-
-        public float y
-        {
-            get => m_Y;
-            set => m_Y = value;
-        }
-
-        public float width
-        {
-            get => m_Width;
-            set => m_Width = value;
-        }
-
-        public float height
-        {
-            get => m_Height;
-            set => m_Height = value;
-        }
+        public float x { get; }
+        public float y { get; }
+        public float width { get; }
+        public float height { get; }
     }
 }
