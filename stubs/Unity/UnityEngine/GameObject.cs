@@ -12,10 +12,6 @@ namespace UnityEngine
         private bool _activeSelf = true;
         internal bool KeptAcrossScenes;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -155,11 +151,6 @@ namespace UnityEngine
             List<T> found = new List<T>();
             Collect(transform, includeInactive, found);
             return found.ToArray();
-        }
-
-        public T[] GetComponentsInChildren<T>()
-        {
-            return GetComponentsInChildren<T>(false);
         }
 
         private static void Collect<T>(Transform t, bool includeInactive, List<T> found)
