@@ -11,7 +11,7 @@ using UnityEngine.InputSystem;
 
 const float Step = 1f / 60f;
 
-NetworkManager.SetSolo();
+NetworkManager.SetHosting();
 Level.BuildSoloRound();
 
 // The mod loader: one manager object, kept across scenes, that the plug-in is added to.
