@@ -124,8 +124,8 @@ namespace BridaLin
             TextMeshProUGUI shadow = NewText(go.transform, "Shadow", alignment);
             // Created after the shadow so it is the later sibling and renders on top of it.
             TextMeshProUGUI text = NewText(go.transform, "Text", alignment);
-            // The shadow gets no offset until SetFontSize runs SetShadow; before that it sits
-            // exactly under the text.
+            // The label offsets the shadow for the text's starting size, and SetFontSize again for
+            // each new size.
             shadow.color = new Color(0f, 0f, 0f, 0.75f);
 
             return new HudLabel(rect, text, shadow);
@@ -183,6 +183,7 @@ namespace BridaLin
             Rect = rect;
             _text = text;
             _shadow = shadow;
+            SetShadow(text.fontSize);
         }
 
         /// <summary>Assigns the text only when it actually changed — the callers' strings are stable most frames.</summary>

@@ -80,8 +80,9 @@ namespace BridaLin
                 using (FastBufferWriter writer = new FastBufferWriter(128, Allocator.Temp, 1024 * 64))
                 {
                     writer.WriteValueSafe(payload);
-                    // ReliableSequenced keeps announcements in order and delivered.
-                    cm.SendNamedMessageToAll(Channel, writer, NetworkDelivery.ReliableSequenced);
+                    // ReliableFragmentedSequenced keeps announcements in order and delivered, and
+                    // splits one longer than a packet.
+                    cm.SendNamedMessageToAll(Channel, writer, NetworkDelivery.ReliableFragmentedSequenced);
                 }
                 return true;
             }
@@ -106,7 +107,7 @@ namespace BridaLin
                     writer.WriteValueSafe(payload);
                     // Also works on a host, which is both server and client; the server then
                     // receives a message from itself.
-                    cm.SendNamedMessage(Channel, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
+                    cm.SendNamedMessage(Channel, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableFragmentedSequenced);
                 }
                 return true;
             }

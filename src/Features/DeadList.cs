@@ -53,6 +53,7 @@ internal static class DeadList
         if (!_enabled.Value)
         {
             TiedList.Update(null);
+            RestoreNameColors();
             HidePanelIfOurs();
             return;
         }

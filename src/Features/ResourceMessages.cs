@@ -260,7 +260,7 @@ namespace BridaLin.Features
 
         internal static void OnAnnounced(string payload)
         {
-            if (payload == null) return;
+            if (payload == null || _enabled == null || !_enabled.Value) return;
             try
             {
                 bool received = payload.StartsWith(ReceivedPrefix, StringComparison.Ordinal);

@@ -85,7 +85,7 @@ internal static class TimerHud
         Layout();
        _label.Text = text;
         _label.SetActive(true);
-        if (_icon != null && !_icon.gameObject.activeSelf) _icon.gameObject.SetActive(true);
+        if (_icon != null && _icon.gameObject.activeSelf != _showIcon.Value) _icon.gameObject.SetActive(_showIcon.Value);
 
         // Odd whole seconds show the frozen colour and even ones white, so it blinks once every
         // two seconds, e.g. t = 3.4 is blue.

@@ -129,6 +129,16 @@ namespace BridaLin.Tests
             World.Deliver(World.ClientId, "recv|2|3|5|from a client");
             World.Frames(0.1f);
             Assert.Equal(new[] { "Received 3 Cloth (fabric) from Toilet Paper   —   now 5/10" }, World.Toasts().Select(t => t.text).Where(t => t.StartsWith("Received")));
+
+            // Switched off, the host's notices show nothing either.
+            Features.ResourceMessages.EnabledEntry.Value = false;
+            try
+            {
+                World.Deliver(0, "disc|1|2|10|Fork");
+                World.Frames(0.1f);
+                Assert.Null(World.Toast("Discarded"));
+            }
+            finally { Features.ResourceMessages.EnabledEntry.Value = true; }
         }
     }
 }
