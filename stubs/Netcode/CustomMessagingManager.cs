@@ -8,10 +8,6 @@ namespace Unity.Netcode
 {
     public enum NetworkDelivery
     {
-        Unreliable,
-        UnreliableSequenced,
-        Reliable,
-        ReliableSequenced,
         ReliableFragmentedSequenced,
     }
 
