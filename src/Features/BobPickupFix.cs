@@ -166,7 +166,7 @@ namespace BridaLin.Features
             // The ray comes from straight above: only "is there anything over it, and what"
             // is wanted here.
             if (!Physics.Raycast(from + Vector3.up * 200f, Vector3.down, out RaycastHit hit,
-                300f, (int)_system.layerMask))
+                300f, _system.layerMask))
                 return "a ray from above hits nothing at all";
             StealableObject firstHit = null;
             // firstHit stays null when the hit has no Rigidbody or no StealableObject, so any such

@@ -104,7 +104,7 @@ internal static class ModMenu
 
             // All Key values are scanned each frame. If several keys are pressed in the same
             // frame, the first in Enum.GetValues order wins.
-            foreach (Key k in (Key[])Enum.GetValues(typeof(Key)))
+            foreach (Key k in Enum.GetValues(typeof(Key)))
             {
                 if (k == Key.None) continue;
                 KeyControl control;
