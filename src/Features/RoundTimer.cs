@@ -385,7 +385,7 @@ namespace BridaLin.Features
         {
             // Game-time seconds left, never negative, then scaled to real seconds. E.g. MaxSeconds
             // 1200, GameTimeInSeconds 900, mlp 0.5 gives 150 real seconds.
-            float spent = Mathf.Max(0.0f, gpm.MaxSeconds - gpm.GameTimeInSeconds);
+            float left = Mathf.Max(0.0f, gpm.MaxSeconds - gpm.GameTimeInSeconds);
             float mlp = gpm.GameTimeToRealTimeMlp;
             // A zero, negative or non-finite multiplier shows 00:00 rather than a meaningless
             // value.
@@ -393,7 +393,7 @@ namespace BridaLin.Features
             {
                 return 0.0f;
             }
-            return spent * mlp;
+            return left * mlp;
         }
 
         private static string FormatMMSS(float seconds)
@@ -636,7 +636,7 @@ namespace BridaLin.Features
                 {
                     // Matches against the live device's control names first, scanning every Key
                     // value.
-                    foreach (Key k in (Key[])Enum.GetValues(typeof(Key)))
+                    foreach (Key k in Enum.GetValues(typeof(Key)))
                     {
                         if (k == Key.None)
                         {
