@@ -242,9 +242,7 @@ internal static class BobIndicator
         float w = Mathf.Max(width, font * 6f);
 
         var rt = _queueLabel.Rect;
-        var unit = new Vector2(1f, 1f);
-        rt.anchorMax = unit;
-        rt.anchorMin = unit;
+        rt.anchorMin = rt.anchorMax = new Vector2(1f, 1f);
         rt.pivot = new Vector2(0.5f, 1f);
         rt.sizeDelta = new Vector2(w, font * 1.3f);
         // Centred on the indicator, but never past the canvas's right edge.
@@ -463,18 +461,17 @@ internal static class BobIndicator
     {
         // All body proportions are fractions of this height. The figure's top sits at 127.36 −
         // 110.08 = 17.28, inside the 128-high mask.
-        float torsoH = 110.08f;
-        float top = 127.36f - torsoH;
+        float figureH = 110.08f;
+        float top = 127.36f - figureH;
 
         float cx = 31.68f;
-        float headX = cx + 0.015f * torsoH, headY = top + 0.09f * torsoH, headR = 0.09f * torsoH;
-        var hair = new Vector2(cx, top + 0.265f * torsoH);
-        // Despite the name, this point is the hip where both legs start. `hair` below is where the
-        // arms start.
-        var shoulders = new Vector2(cx, top + 0.705f * torsoH);
-        float upper = 0.17f * torsoH, lower = 0.165f * torsoH;     // arm segment lengths
-        float leg = 0.145f * torsoH, foot = 0.14f * torsoH;
-        float tHair = 0.042f * torsoH, tLimb = 0.062f * torsoH;
+        float headX = cx + 0.015f * figureH, headY = top + 0.09f * figureH, headR = 0.09f * figureH;
+        // The arms start at the shoulders and both legs at the hips.
+        var shoulders = new Vector2(cx, top + 0.265f * figureH);
+        var hips = new Vector2(cx, top + 0.705f * figureH);
+        float upper = 0.17f * figureH, lower = 0.165f * figureH;     // arm segment lengths
+        float leg = 0.145f * figureH, foot = 0.14f * figureH;
+        float tArm = 0.042f * figureH, tLeg = 0.062f * figureH;
 
         // Phase < 0 is the standing pose; phase 0..1 is one full cycle of the eased gait.
         float legL, legR, footL, footR, upAngL, upAngR, botAngL, botAngR;
@@ -500,26 +497,26 @@ internal static class BobIndicator
             botAngR = 0.55f; botAngL = 0.3f;
         }
 
-        var capsules = new System.Collections.Generic.List<Vector2>();
-        var tips = new System.Collections.Generic.List<Vector2>();
-        var radii = new System.Collections.Generic.List<float>();
+        var capsules = new List<Vector2>();
+        var tips = new List<Vector2>();
+        var radii = new List<float>();
         void Cap(Vector2 a, Vector2 b, float r) { capsules.Add(a); tips.Add(b); radii.Add(r); }
 
         // Neck and body.
-        Cap(new Vector2(headX - 0.01f * torsoH, headY), new Vector2(cx, top + 0.24f * torsoH), 0.070f * torsoH);
-        Cap(new Vector2(cx - 0.01f * torsoH, top + 0.27f * torsoH), new Vector2(cx, top + 0.64f * torsoH), 0.105f * torsoH);
+        Cap(new Vector2(headX - 0.01f * figureH, headY), new Vector2(cx, top + 0.24f * figureH), 0.070f * figureH);
+        Cap(new Vector2(cx - 0.01f * figureH, top + 0.27f * figureH), new Vector2(cx, top + 0.64f * figureH), 0.105f * figureH);
 
         foreach (var (legAng, footAng) in new[] { (legL, footL), (legR, footR) })
         {
-            var knee = shoulders + Dir(legAng) * leg;
-            Cap(shoulders, knee, tLimb);
-            Cap(knee, knee + Dir(legAng + footAng) * foot, tLimb);
+            var knee = hips + Dir(legAng) * leg;
+            Cap(hips, knee, tLeg);
+            Cap(knee, knee + Dir(legAng + footAng) * foot, tLeg);
         }
         foreach (var (upAng, botAng) in new[] { (upAngL, botAngL), (upAngR, botAngR) })
         {
-            var elbow = hair + Dir(upAng) * upper;
-            Cap(hair, elbow, tHair);
-            Cap(elbow, elbow + Dir(upAng + botAng) * lower, tHair);
+            var elbow = shoulders + Dir(upAng) * upper;
+            Cap(shoulders, elbow, tArm);
+            Cap(elbow, elbow + Dir(upAng + botAng) * lower, tArm);
         }
 
         var pose = new Pose
@@ -528,8 +525,8 @@ internal static class BobIndicator
             Ax = new float[capsules.Count], Ay = new float[capsules.Count],
             Bx = new float[capsules.Count], By = new float[capsules.Count],
             R = radii.ToArray(),
-            Ex = new float[] { cx + 0.055f * torsoH }, Ey = new float[] { top + 0.52f * torsoH },
-            Erx = new float[] { 0.125f * torsoH }, Ery = new float[] { 0.155f * torsoH },
+            Ex = new float[] { cx + 0.055f * figureH }, Ey = new float[] { top + 0.52f * figureH },
+            Erx = new float[] { 0.125f * figureH }, Ery = new float[] { 0.155f * figureH },
         };
         for (int i = 0; i < capsules.Count; i++)
         {
