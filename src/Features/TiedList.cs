@@ -166,10 +166,10 @@ internal static class TiedList
         }
         // Keys are collected first, because removing from the dictionary while enumerating it
         // throws.
-        var gone_ = new List<PlayerNetworking>();
+        var stale = new List<PlayerNetworking>();
         foreach (var kv in Rows)
-            if (kv.Key == null || !tied.Contains(kv.Key)) gone_.Add(kv.Key);
-        foreach (var k in gone_)
+            if (kv.Key == null || !tied.Contains(kv.Key)) stale.Add(kv.Key);
+        foreach (var k in stale)
         {
             Destroy(Rows[k]);
             Rows.Remove(k);
@@ -334,10 +334,10 @@ internal static class TiedList
                 if (place == Place.Fridge) fridge++; else oven++;
             }
             foreach (var a in Object.FindObjectsByType<Aquarium>(FindObjectsSortMode.None))
-                if (TankBox(a, out var tank_c, out var tank_h))
+                if (TankBox(a, out var tankCenter, out var tankHalf))
                 {
                     // The aquarium's own transform, since TankBox gives its bounds in that space.
-                    Zones.Add(new Zone { T = a.transform, Center = tank_c, Half = tank_h, Place = Place.FishTank });
+                    Zones.Add(new Zone { T = a.transform, Center = tankCenter, Half = tankHalf, Place = Place.FishTank });
                     tank++;
                 }
         }
