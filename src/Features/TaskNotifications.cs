@@ -267,8 +267,8 @@ namespace BridaLin.Features
                     Push(
                         "ALL TASKS COMPLETE",
                         new Color(1.0f, 0.84f, 0.2f),
-                        HoldSeconds: Hud.Toasts.HoldSeconds() * 2.0f,
-                        FontSize: Hud.Toasts.FontSize() + 10f);
+                        holdSeconds: Hud.Toasts.HoldSeconds() * 2.0f,
+                        fontSize: Hud.Toasts.FontSize() + 10f);
                 }
             }
             catch (System.Exception ex)
@@ -317,10 +317,10 @@ namespace BridaLin.Features
             Push(text, color, Hud.Toasts.HoldSeconds(), Hud.Toasts.FontSize());
         }
 
-        private static void Push(string text, Color color, float HoldSeconds, float FontSize)
+        private static void Push(string text, Color color, float holdSeconds, float fontSize)
         {
             // Shared pool, size and duration with the other on-screen messages.
-            Hud.Toasts.Push(text, color, HoldSeconds, FontSize);
+            Hud.Toasts.Push(text, color, holdSeconds, fontSize);
             Plugin.Log.LogInfo($"[Tasks] {text}");
         }
     }
