@@ -34,11 +34,11 @@ internal static class TimerHud
     internal static void Bind(ConfigFile cfg)
     {
         _enabled = cfg.Bind("Timer", "ShowTimer", true,
-            $"Show a permanent time-remaining readout in the top-right corner for the whole round, with the task list's clock icon next to it. The game's own task list is not modified.");
+            "Show a permanent time-remaining readout in the top-right corner for the whole round, with the task list's clock icon next to it. The game's own task list is not modified.");
         _scale = cfg.Bind("Timer", "TimerScale", 1f,
-            $"Size of that readout, as a multiple of its normal size. Clamped to 0.4–3.0.");
+            "Size of that readout, as a multiple of its normal size. Clamped to 0.4–3.0.");
         _showIcon = cfg.Bind("Timer", "ShowClockIcon", true,
-            $"Show the clock icon beside the time. If the icon can't be found in the task list, the time is shown on its own.");
+            "Show the clock icon beside the time. If the icon can't be found in the task list, the time is shown on its own.");
     }
 
     private static HudLabel _label;
@@ -76,14 +76,14 @@ internal static class TimerHud
             _label = HudCanvas.CreateLabel("RoundTimer", TextAlignmentOptions.MidlineRight);
             // Creation failed; it is tried again on the next call.
             if (_label == null) return;
-            Plugin.Log.LogInfo($"[TimerHud] readout created.");
+            Plugin.Log.LogInfo("[TimerHud] readout created.");
         }
-       // While no clock sprite has been found, the search runs again on every call.
-       if (_icon == null && _showIcon.Value)
+        // While no clock sprite has been found, the search runs again on every call.
+        if (_icon == null && _showIcon.Value)
             BuildIcon(pc);
         // Runs on every call, so a changed TimerScale takes effect at once.
         Layout();
-       _label.Text = text;
+        _label.Text = text;
         _label.SetActive(true);
         if (_icon != null && _icon.gameObject.activeSelf != _showIcon.Value) _icon.gameObject.SetActive(_showIcon.Value);
 
@@ -110,9 +110,9 @@ internal static class TimerHud
 
     // Right edge inset by MarginX from the screen's right, MarginY down from its top; the
     // icon sits to the left of the text box.
-private static void Layout()
+    private static void Layout()
     {
- var scale = Mathf.Clamp(_scale.Value, 0.4f, 3f);
+        var scale = Mathf.Clamp(_scale.Value, 0.4f, 3f);
         var h = RowHeight * scale;
         var w = RowWidth * scale;
         // The icon is 86% of the row height and centred on it, e.g. at scale 1 it is 44.72 high
@@ -129,7 +129,7 @@ private static void Layout()
         r.pivot = new Vector2(1f, 1f);
         r.sizeDelta = new Vector2(w, h);
         r.anchoredPosition = new Vector2(x, y);
-_label.SetFontSize(FontSize * scale);
+        _label.SetFontSize(FontSize * scale);
         // The icon's right edge sits one gap left of the text box.
         if (_icon != null) { var irt = _icon.rectTransform; irt.anchorMin = new Vector2(1f, 1f); irt.anchorMax = new Vector2(1f, 1f); irt.pivot = new Vector2(1f, 1f); irt.sizeDelta = new Vector2(iconSize, iconSize); irt.anchoredPosition = new Vector2(x - w - gap, y - (h - iconSize) * 0.5f); }
     }
