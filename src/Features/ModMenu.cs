@@ -37,7 +37,7 @@ internal static class ModMenu
     /// panel mid-rebind.
     /// </summary>
     private static ConfigEntry<Key> _capturing;
-    private static System.Action _captureDone;
+    private static Action _captureDone;
 
     /// <summary>
     /// This holds one refresher per built row. Build clears it before adding rows.
@@ -53,7 +53,7 @@ internal static class ModMenu
     private const float TitleSize = 34f;
     private const float TextSize = 24f;
 
-    internal static void Bind(BepInEx.Configuration.ConfigFile cfg)
+    internal static void Bind(ConfigFile cfg)
     {
         _openKey = cfg.Bind("Menu", "OpenKey", Key.F1,
             "Key that opens the BridaLin settings panel. Set to None to disable it entirely. " +
@@ -131,7 +131,7 @@ internal static class ModMenu
         _capturing = null;
         // The callback is taken and cleared before it runs, so a callback that starts a new
         // capture keeps its own.
-        System.Action done = _captureDone;
+        Action done = _captureDone;
         _captureDone = null;
         try { done?.Invoke(); } catch { }
         RefreshAll();
@@ -441,7 +441,7 @@ internal static class ModMenu
     {
         GameObject row = NewPanel(_root.transform, "Row", RowBg);
         // Rows are 48·s tall on a 54·s step, which leaves a 6·s gap between them.
-        SetRect(row.GetComponent<RectTransform>(), PadX * s, y, 760f * s - PadX * 2f * s, 48f * s);
+        SetRect(row.GetComponent<RectTransform>(), PadX * s, y, PanelW * s - PadX * 2f * s, 48f * s);
         // The row background never takes clicks. Only the controls do.
         row.GetComponent<Image>().raycastTarget = false;
 
