@@ -32,7 +32,7 @@ namespace BridaLin.Features
         /// catches up within that time.
         /// </summary>
         private const float ResendSeconds = 3f;
-        private static ulong _clientId;
+        private static ulong _clientTargetId;
         // How many items Bob has queued - the host's own count, sent to joiners (QueuePrefix).
         private static float _queueResendAt;
         /// <summary>
@@ -74,7 +74,7 @@ namespace BridaLin.Features
         /// or there is no Bob at all.</summary>
         internal static StealableObject Current(Bob bob)
         {
-            if (NetGate.IsRemoteClient()) return Resolve(_clientId);
+            if (NetGate.IsRemoteClient()) return Resolve(_clientTargetId);
             return ReadHost(bob);
         }
 
@@ -242,7 +242,7 @@ namespace BridaLin.Features
             if (payload.StartsWith(Prefix, StringComparison.Ordinal))
             {
                 // A malformed ID is ignored and the previous one kept.
-                if (ulong.TryParse(payload.Substring(Prefix.Length), out ulong id)) _clientId = id;
+                if (ulong.TryParse(payload.Substring(Prefix.Length), out ulong id)) _clientTargetId = id;
             }
             else if (payload.StartsWith(QueuePrefix, StringComparison.Ordinal)
                 && int.TryParse(payload.Substring(QueuePrefix.Length), out int q) && q >= 0)
