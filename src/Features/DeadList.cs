@@ -24,11 +24,11 @@ internal static class DeadList
     private static PlayerOutOfBoundsChecker _checker;
     private static float _nextCheckerProbe;
 
-    private static readonly UnityEngine.Color Unrevivable = new UnityEngine.Color(1f, 0.32f, 0.29f);
+    private static readonly Color Unrevivable = new Color(1f, 0.32f, 0.29f);
 
     // Each name's own colour, captured the first time we see it, so colouring can be
     // switched off and put back without losing it.
-    private static readonly Dictionary<int, UnityEngine.Color> NameBaselines = new Dictionary<int, UnityEngine.Color>();
+    private static readonly Dictionary<int, Color> NameBaselines = new Dictionary<int, Color>();
 
     // Names we've changed, so they can all go back together when the colouring is switched off.
     private static readonly List<TextMeshProUGUI> Tinted = new List<TextMeshProUGUI>();
@@ -58,8 +58,8 @@ internal static class DeadList
             return;
         }
 
-        UnityEngine.GameObject panel = pc.deadTextPanel;
-        UnityEngine.Transform list = pc.deadPlayerTextParent;
+        GameObject panel = pc.deadTextPanel;
+        Transform list = pc.deadPlayerTextParent;
         if (panel == null || list == null) return;
 
         // ColorNames asks TiedList whether a label is its own and whether it is fading, so
@@ -100,14 +100,14 @@ internal static class DeadList
 
     // Each name carries the colour the game gave it, captured the first time we see it, so
     // colouring can be switched off and the names put back without guessing at the colours.
-    private static void ColorNames(UnityEngine.Transform listParent)
+    private static void ColorNames(Transform listParent)
     {
         if (_colorByRevivable == null) return;
         if (!_colorByRevivable.Value) { RestoreNameColors(); return; }
 
         for (int i = 0; i < listParent.childCount; i++)
         {
-            UnityEngine.Transform row = listParent.GetChild(i);
+            Transform row = listParent.GetChild(i);
             TextMeshProUGUI name = NameLabel(row);
             if (name == null || TiedList.IsOurs(name)) continue;   // never recolour the leader note
 
@@ -124,14 +124,14 @@ internal static class DeadList
             if (player == null) { name.color = NameBaselines[id]; continue; }
 
             // White = CPR can still save them; red = hands-off.
-            Color baseline = CanBeRevived(player) ? UnityEngine.Color.white : Unrevivable;
+            Color baseline = CanBeRevived(player) ? Color.white : Unrevivable;
 
             // While the tied list is fading this name, it supplies the colour.
             name.color = TiedList.Fading(name.text, baseline, out Color held) ? held : baseline;
         }
     }
 
-    private static TextMeshProUGUI NameLabel(UnityEngine.Transform row)
+    private static TextMeshProUGUI NameLabel(Transform row)
     {
         try
         {
@@ -251,7 +251,7 @@ internal static class DeadList
         catch { return false; }
     }
 
-    private static void Discover(UnityEngine.Transform panel, UnityEngine.Transform listParent)
+    private static void Discover(Transform panel, Transform listParent)
     {
         // The layout is logged once per panel instance, not every frame.
         if (_panel == panel) return;
@@ -262,7 +262,7 @@ internal static class DeadList
             sb.Append("[DeadList] panel '").Append(panel.name).Append("' children:");
             for (int i = 0; i < panel.childCount; i++)
             {
-                UnityEngine.Transform child = panel.GetChild(i);
+                Transform child = panel.GetChild(i);
                 sb.Append(i == 0 ? " " : ", ").Append(child.name);
                 if (child == listParent || listParent.IsChildOf(child)) sb.Append(" <-- the list");
                 if (!child.gameObject.activeSelf) sb.Append(" (off)");
